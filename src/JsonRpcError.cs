@@ -25,3 +25,34 @@ public static class JsonRpcErrorCodes
     public const int BluetoothOff = 1012;
     public const int BluetoothDisabled = 1013;
 }
+
+/// <summary>
+/// JSON-RPC エラー応答として返す例外（Code と Message がそのまま error になる）
+/// </summary>
+internal class JsonRpcException : Exception
+{
+    public int Code { get; }
+
+    public JsonRpcException(int code, string message) : base(message)
+    {
+        Code = code;
+    }
+
+    public static JsonRpcException ScanInProgress() =>
+        new(JsonRpcErrorCodes.ScanInProgress, "Scan already in progress");
+
+    public static JsonRpcException AlreadyConnected(string address) =>
+        new(JsonRpcErrorCodes.AlreadyConnected, $"Already connected: {address}");
+
+    public static JsonRpcException NotConnected(string address) =>
+        new(JsonRpcErrorCodes.NotConnected, $"Not connected: {address}");
+
+    public static JsonRpcException DeviceNotFound(string address) =>
+        new(JsonRpcErrorCodes.DeviceNotFound, $"Device not found: {address}");
+
+    public static JsonRpcException ConnectionFailed(string reason) =>
+        new(JsonRpcErrorCodes.ConnectionFailed, reason);
+
+    public static JsonRpcException SubscriptionFailed(string reason) =>
+        new(JsonRpcErrorCodes.SubscriptionFailed, reason);
+}
