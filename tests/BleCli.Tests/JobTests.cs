@@ -65,7 +65,7 @@ public class JobTests
     public void LinkLoss_ReconnectsAndResumesHeartRates()
     {
         using var cli = new BleCliProcess(Config.Stack(
-            Config.HeartRateSensor(Strap, "HRM-Strap", "HRM-Strap", ["0048"], linkLossAfterMs: 300)));
+            Config.HeartRateSensor(Strap, "HRM-Strap", "HRM-Strap", ["0048"], linkLossAfterMs: 1000)));
         cli.Call("connect", new { address = Strap });
 
         cli.Notification("connectionStateChanged", p => (string?)p["state"] == "connected", count: 2);
