@@ -62,7 +62,7 @@ internal sealed class BleCliProcess : IDisposable
 
     public JsonObject Response(int id) => WaitFor(m => m["id"]?.ToJsonString() == id.ToString() && m["method"] == null);
 
-    /// <summary>Waits for the first notification of that method whose params match.</summary>
+    /// <summary>Waits for the count-th notification of that method whose params match, and returns its params.</summary>
     public JsonObject Notification(string method, Func<JsonObject, bool>? match = null, int count = 1) =>
         WaitFor(m => (string?)m["method"] == method && (match == null || match(m["params"]!.AsObject())), count)["params"]!.AsObject();
 
