@@ -43,7 +43,7 @@ internal class BleService : IAsyncDisposable
         if (adapter == null)
         {
             Log("error", "scan", "no Bluetooth adapter found");
-            throw new JsonRpcException(1010, "No Bluetooth adapter found on system");
+            throw new JsonRpcException(JsonRpcErrorCodes.BluetoothAdapterNotFound, "No Bluetooth adapter found on system");
         }
 
         Log("info", "scan", "Bluetooth adapter found");
@@ -52,22 +52,22 @@ internal class BleService : IAsyncDisposable
         if (radio == null)
         {
             Log("error", "scan", "Bluetooth radio not accessible");
-            throw new JsonRpcException(1011, "Bluetooth adapter exists but radio is not accessible");
+            throw new JsonRpcException(JsonRpcErrorCodes.BluetoothRadioNotFound, "Bluetooth adapter exists but radio is not accessible");
         }
 
         Log("info", "scan", $"Bluetooth radio state: {radio.State}");
 
         if (radio.State == RadioState.Off)
         {
-            throw new JsonRpcException(1012, "Bluetooth is turned off");
+            throw new JsonRpcException(JsonRpcErrorCodes.BluetoothOff, "Bluetooth is turned off");
         }
         if (radio.State == RadioState.Disabled)
         {
-            throw new JsonRpcException(1013, "Bluetooth is disabled by system policy");
+            throw new JsonRpcException(JsonRpcErrorCodes.BluetoothDisabled, "Bluetooth is disabled by system policy");
         }
         if (radio.State != RadioState.On)
         {
-            throw new JsonRpcException(1007, $"Bluetooth radio state: {radio.State}");
+            throw new JsonRpcException(JsonRpcErrorCodes.BluetoothUnavailable, $"Bluetooth radio state: {radio.State}");
         }
 
         // Determine scan parameters
@@ -335,7 +335,7 @@ internal class BleService : IAsyncDisposable
     public async Task<ConnectResponse> ConnectAsync(ConnectRequest request)
     {
         if (request == null || string.IsNullOrEmpty(request.Address))
-            throw new JsonRpcException(-32602, "Address is required");
+            throw new JsonRpcException(JsonRpcErrorCodes.InvalidParams, "Address is required");
 
         var address = request.Address;
         DeviceConnection? connection;
@@ -375,7 +375,7 @@ internal class BleService : IAsyncDisposable
     public async Task<DisconnectResponse> DisconnectAsync(DisconnectRequest request)
     {
         if (request == null || string.IsNullOrEmpty(request.Address))
-            throw new JsonRpcException(-32602, "Address is required");
+            throw new JsonRpcException(JsonRpcErrorCodes.InvalidParams, "Address is required");
 
         DeviceConnection? connection;
         var address = request.Address;
@@ -398,7 +398,7 @@ internal class BleService : IAsyncDisposable
     public async Task<ReadBatteryLevelResponse> ReadBatteryLevelAsync(ReadBatteryLevelRequest request)
     {
         if (request == null || string.IsNullOrEmpty(request.Address))
-            throw new JsonRpcException(-32602, "Address is required");
+            throw new JsonRpcException(JsonRpcErrorCodes.InvalidParams, "Address is required");
 
         DeviceConnection? connection;
         lock (_connectionsLock)
