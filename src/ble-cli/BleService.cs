@@ -28,7 +28,7 @@ internal class BleService : IAsyncDisposable
 
     public void Log(string level, string category, string message)
     {
-        _server.SendNotification("log", new LogNotification
+        _server.SendNotification(NotificationMethods.Log, new LogNotification
         {
             Level = level,
             Category = category,
@@ -285,7 +285,7 @@ internal class BleService : IAsyncDisposable
                     existing.Name = name;
                     _discoveredDevices[bluetoothAddress] = existing;
 
-                    _server.SendNotification("deviceFound", new DeviceFoundNotification
+                    _server.SendNotification(NotificationMethods.DeviceFound, new DeviceFoundNotification
                     {
                         Address = address,
                         Name = name
@@ -303,7 +303,7 @@ internal class BleService : IAsyncDisposable
 
                 Log("info", "scan", $"device found: address={address}, name={(device.Name ?? "(none)")}");
 
-                _server.SendNotification("deviceFound", new DeviceFoundNotification
+                _server.SendNotification(NotificationMethods.DeviceFound, new DeviceFoundNotification
                 {
                     Address = address,
                     Name = device.Name
