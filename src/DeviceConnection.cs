@@ -52,7 +52,7 @@ internal class DeviceConnection : IAsyncDisposable
 
     private bool IsDisposed => Volatile.Read(ref _disposed) != 0;
 
-    /// <summary>共通ログ送信メソッド（LoggingService経由でファイル+HTML+通知）</summary>
+    /// <summary>共通ログ送信メソッド（BleService 経由で log 通知、カテゴリ connect）</summary>
     private void Log(string level, string message)
     {
         _bleService.Log(level, "connect", message);
