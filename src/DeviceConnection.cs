@@ -189,7 +189,7 @@ internal class DeviceConnection : IAsyncDisposable
             if (charResult.Status != GattCommunicationStatus.Success || charResult.Characteristics.Count == 0)
             {
                 Log("error", $"HR characteristic not found: status={charResult.Status}");
-                throw JsonRpcException.ConnectionFailed($"Heart Rate Measurement characteristic not found");
+                throw JsonRpcException.ConnectionFailed("Heart Rate Measurement characteristic not found");
             }
 
             Log("info", $"HR characteristic found: address={_address}");
